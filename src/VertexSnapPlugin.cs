@@ -716,7 +716,11 @@ namespace BRCVertexSnap
         {
             foreach (KeyValuePair<Material, Shader> kv in originals)
             {
-                if (kv.Key != null && kv.Value != null) kv.Key.shader = kv.Value;
+                if (kv.Key == null || kv.Value == null) continue;
+                // Assigning the shader resets the render queue, so it is kept as SwapShader keeps it.
+                int queue = kv.Key.renderQueue;
+                kv.Key.shader = kv.Value;
+                kv.Key.renderQueue = queue;
             }
             originals.Clear();
             // Character detection relies on originals, so both are cleared together.
