@@ -21,10 +21,12 @@ namespace BRCVertexSnap.Tests
         }
 
         // cfg holds .cfg lines; bundle, when given, is written to the plugin's own folder
-        // instead of the placeholder (null there means the placeholder, "" means no bundle).
-        public static VertexSnapPlugin Start(string cfg = "", string bundle = null)
+        // instead of the placeholder (null there means the placeholder, "" means no bundle);
+        // beforeScene makes objects that lie in no scene, as prefabs do.
+        public static VertexSnapPlugin Start(string cfg = "", string bundle = null, Action beforeScene = null)
         {
             EngineHost.Reset();
+            beforeScene?.Invoke();
             string config = NewFolder();
             File.WriteAllText(Path.Combine(config, VertexSnapPlugin.PluginGuid + ".cfg"), cfg);
             Loader.ConfigFolder = config;
@@ -48,6 +50,13 @@ namespace BRCVertexSnap.Tests
         }
 
         public static string Log(BaseUnityPlugin plugin) => string.Join("\n", plugin.Logger.Lines);
+
+        // Presses the key for one frame, then lets the 0.35 s debounce pass.
+        public static void Press(KeyCode key)
+        {
+            EngineHost.PressKey(key);
+            Frames(30);
+        }
 
         public static void Frames(int count)
         {
