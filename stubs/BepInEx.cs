@@ -20,17 +20,14 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -49,7 +46,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Location = Loader.PluginLocation ?? GetType().Assembly.Location };
+            Info = new PluginInfo { Location = Loader.PluginLocation ?? GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             string folder = Loader.ConfigFolder ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             Config = new ConfigFile(Path.Combine(folder, meta.GUID + ".cfg"));

@@ -54,10 +54,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object obj) => obj != null;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().Name + ")";
     }
 
     public class GameObject : Object
@@ -72,8 +70,7 @@ namespace UnityEngine
         }
 
         public string tag { get; set; } = "Untagged";
-        public Scene scene { get; internal set; }
-        public GameObject gameObject => this;
+        public Scene scene { get; }
 
         public T AddComponent<T>() where T : Component, new()
         {

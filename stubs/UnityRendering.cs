@@ -88,19 +88,17 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) { }
     }
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTexture(int width, int height, int depth) { }
 
         // Host side: what the last Blit into this texture was drawn from, and through which material.
         public Texture drawnFrom { get; internal set; }
@@ -264,12 +262,8 @@ namespace UnityEngine
             return shader as T;
         }
 
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-                foreach (Shader s in loaded.Values) Destroy(s);
-            Destroy(this);
-        }
+        // The plugin only unloads with false, which keeps the shaders already loaded alive.
+        public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
     }
 
     public struct Color
