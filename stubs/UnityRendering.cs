@@ -43,11 +43,8 @@ namespace UnityEngine
 
         public static int PropertyToID(string name)
         {
-            lock (Ids)
-            {
-                if (!Ids.TryGetValue(name, out int id)) Ids[name] = id = Ids.Count + 1;
-                return id;
-            }
+            if (!Ids.TryGetValue(name, out int id)) Ids[name] = id = Ids.Count + 1;
+            return id;
         }
 
         internal static string NameOf(int id) => Ids.First(kv => kv.Value == id).Key;

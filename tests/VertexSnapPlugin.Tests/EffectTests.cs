@@ -10,9 +10,6 @@ namespace BRCVertexSnap.Tests
     {
         private const string FogOn = "[Fog]\nEnabled = true\nColor = 336699FF\nStart Distance = 50\nEnd Distance = 40\n";
 
-        private static Camera NewCamera(string name, string tag = "Untagged")
-            => new GameObject(name) { tag = tag }.AddComponent<Camera>();
-
         [Fact]
         public void PushesTheConfigsShaderGlobalsGatedByTheMasterSwitch()
         {
@@ -50,11 +47,11 @@ namespace BRCVertexSnap.Tests
         public void AddsTheColourDepthEffectOnceToTheMainAndPostProcessingCameras()
         {
             World.Start("[Color Depth]\nBits Per Channel = 3\nDither Strength = 0.5\nDither Cell Size = 4\nDither Pattern = Noise\n");
-            Camera main = NewCamera("Main Camera", "MainCamera");
-            Camera post = NewCamera("FX Camera");
+            Camera main = World.Camera("Main Camera", "MainCamera");
+            Camera post = World.Camera("FX Camera");
             post.gameObject.AddComponent<PostProssesing>();
-            Camera other = NewCamera("Other Camera");
-            Camera minimap = NewCamera("Minimap Camera");
+            Camera other = World.Camera("Other Camera");
+            Camera minimap = World.Camera("Minimap Camera");
             minimap.gameObject.AddComponent<PostProssesing>();
             minimap.targetTexture = new RenderTexture(64, 64, 0);
             World.Frames(200);
@@ -72,18 +69,18 @@ namespace BRCVertexSnap.Tests
         public void TheEffectIsOffWithThePluginOrColourDepthAndPassesFramesWithoutAMaterial()
         {
             World.Start();
-            Camera main = NewCamera("Main Camera", "MainCamera");
+            Camera main = World.Camera("Main Camera", "MainCamera");
             World.Frames(70);
             World.Press(KeyCode.F9);
             Assert.False(main.GetComponent<ColorDepthEffect>().enabled);
             Assert.Null(main.lastFrame.drawnThrough);
 
             World.Start("[Color Depth]\nEnabled = false\n");
-            main = NewCamera("Main Camera", "MainCamera");
+            main = World.Camera("Main Camera", "MainCamera");
             World.Frames(70);
             Assert.False(main.GetComponent<ColorDepthEffect>().enabled);
 
-            Camera plain = NewCamera("Plain Camera");
+            Camera plain = World.Camera("Plain Camera");
             plain.gameObject.AddComponent<ColorDepthEffect>();
             World.Frames(1);
             Assert.NotNull(plain.lastFrame.drawnFrom);

@@ -83,7 +83,7 @@ namespace BRCVertexSnap.Tests
         public void UnloadingPutsEverythingBack()
         {
             var plugin = World.Start("[Fog]\nEnabled = true\n");
-            Camera main = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            Camera main = World.Camera("Main Camera", "MainCamera");
             Material character = World.Mesh<SkinnedMeshRenderer>("Reptile/Ambient Character");
             character.renderQueue = 2100;
             Texture2D skin = new Texture2D(8, 8);

@@ -49,6 +49,9 @@ namespace BRCVertexSnap.Tests
             return mat;
         }
 
+        public static Camera Camera(string name, string tag = "Untagged")
+            => new GameObject(name) { tag = tag }.AddComponent<Camera>();
+
         public static string Log(BaseUnityPlugin plugin) => string.Join("\n", plugin.Logger.Lines);
 
         // Presses the key for one frame, then lets the 0.35 s debounce pass.
