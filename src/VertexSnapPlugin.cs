@@ -5,6 +5,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 
 namespace BRCVertexSnap
@@ -614,7 +615,7 @@ namespace BRCVertexSnap
         private void SwapShader(Material material, Shader original, Shader replacement)
         {
             // keep the cull toggle working, some map shaders (nuclear disposal) have doors with no backsides
-            float cullValue = 2f;
+            float cullValue = (float)CullMode.Back;
             bool copyCull = false;
 
             if (cfgKeepCull.Value)
@@ -683,7 +684,7 @@ namespace BRCVertexSnap
                 if (name.StartsWith(p)) return;
 
             // transparent shaders like flames need blending, the plain fallback would draw them as solid planes
-            if (!material.HasProperty("_MainTex") || material.renderQueue > 2450) return;
+            if (!material.HasProperty("_MainTex") || material.renderQueue > (int)RenderQueue.AlphaTest) return;
 
             SwapShader(material, material.shader, fallbackShader);
         }

@@ -301,3 +301,9 @@ namespace UnityEngine
             => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
     }
 }
+
+namespace UnityEngine.Rendering
+{
+    public enum CullMode { Off, Front, Back }
+    public enum RenderQueue { AlphaTest = 2450 }
+}
