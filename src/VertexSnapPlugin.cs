@@ -667,8 +667,7 @@ namespace BRCVertexSnap
                 // Only mesh renderers, so particles, lines and sprites keep their shaders.
                 if (!(r is MeshRenderer || r is SkinnedMeshRenderer)) continue;
 
-                Material[] mats = r.sharedMaterials;
-                foreach (Material m in mats) TryFallback(m);
+                foreach (Material m in r.sharedMaterials) TryFallback(m);
             }
         }
 
