@@ -1,10 +1,9 @@
-using BepInEx;
 using UnityEngine;
 
 namespace BRCVertexSnap
 {
 	/// <summary>
-	/// Color Depth 画面エフェクトを適用するシンプルな MonoBehaviour。
+	/// Applies the color depth screen effect to the camera it sits on.
 	/// </summary>
 	public class ColorDepthEffect : MonoBehaviour
 	{
